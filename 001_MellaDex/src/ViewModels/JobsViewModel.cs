@@ -181,7 +181,7 @@ public class JobsViewModel : ViewModelBase
             if (store is null) return;
 
             // The store decides which jobs qualify. The count it returns drives the message below.
-            var removed = await store.PurgeOldJobsAsync(olderThanDays: 30);
+            var removed = await store.PurgeOldJobsAsync(days: 30);
             await RefreshAsync();
             Message = removed > 0 ? $"Purged {removed} synced jobs older than 30 days" : "Nothing to purge";
         }

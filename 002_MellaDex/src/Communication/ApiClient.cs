@@ -79,23 +79,7 @@ public class ApiClient
     {
         _logger.LogDebug("Sending heartbeat");
 
-        var payload = new HeartbeatPayload
-        {
-            MachineId = _agentConfig.MachineId,
-            Status = "online",
-            AgentVersion = AppVersion.Current
-        };
-
-        // Populate printer fields from real status if available
-        if (printerStatus != null)
-        {
-            payload.PrinterConnected = true;
-            payload.ReceiptOpen = printerStatus.IsReceiptOpen;
-            payload.PaperLow = printerStatus.IsPaperLow;
-            payload.HasPaper = printerStatus.HasPaper;
-            payload.IsFiscalized = printerStatus.IsFiscalized;
-            payload.HasError = printerStatus.HasFatalError;
-        }
+        var payload = BuildHeartbeat(_agentConfig, printerStatus);
 
         var response = await _http.PatchAsJsonAsync("agent/heartbeat", payload, JsonOpts.Default, ct);
         await EnsureAllowedAsync(response, ct);
@@ -112,6 +96,31 @@ public class ApiClient
 
         // Callers always get a non-null response with an empty job list when the body was null.
         return result ?? new HeartbeatResponse();
+    }
+
+    /// <summary>
+    /// The heartbeat fields, shared by the REST call and the cable's heartbeat action.
+    /// </summary>
+    internal static HeartbeatPayload BuildHeartbeat(AgentConfig agentConfig, PrinterStatus? printerStatus)
+    {
+        var payload = new HeartbeatPayload
+        {
+            MachineId = agentConfig.MachineId,
+            Status = "online",
+            AgentVersion = AppVersion.Current
+        };
+
+        // Populate printer fields from real status if available
+        if (printerStatus != null)
+        {
+            payload.PrinterConnected = true;
+            payload.ReceiptOpen = printerStatus.IsReceiptOpen;
+            payload.PaperLow = printerStatus.IsPaperLow;
+            payload.HasPaper = printerStatus.HasPaper;
+            payload.IsFiscalized = printerStatus.IsFiscalized;
+            payload.HasError = printerStatus.HasFatalError;
+        }
+        return payload;
     }
 
     /// <summary>
@@ -234,6 +243,27 @@ public class PrintJobMessage {
     [JsonPropertyName("storno_fm_number")] public string? StornoFmNumber { get; set; }
     [JsonPropertyName("storno_unique_number")] public string? StornoUniqueNumber { get; set; }
     [JsonPropertyName("report_params")] public ReportParams? ReportParams { get; set; }
+}
+
+public class SaleItem {
+    [JsonPropertyName("description")] public string Description { get; set; } = "";
+    [JsonPropertyName("tax_group")] public string TaxGroup { get; set; } = "B";
+    [JsonPropertyName("price")] public decimal Price { get; set; }
+    [JsonPropertyName("quantity")] public decimal Quantity { get; set; } = 1;
+    [JsonPropertyName("discount_percent")] public decimal? DiscountPercent { get; set; }
+    [JsonPropertyName("mk_product")] public bool MkProduct { get; set; }
+}
+
+public class PaymentInfo {
+    [JsonPropertyName("mode")] public string Mode { get; set; } = "P";
+    [JsonPropertyName("amount")] public decimal Amount { get; set; }
+}
+
+public class RegisterResponse {
+    [JsonPropertyName("agent_id")] public string AgentId { get; set; } = "";
+    [JsonPropertyName("machine_id")] public string MachineId { get; set; } = "";
+    [JsonPropertyName("status")] public string Status { get; set; } = "";
+    [JsonPropertyName("token")] public string? Token { get; set; }
 }
 
 public class ReportParams {

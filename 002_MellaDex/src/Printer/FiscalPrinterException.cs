@@ -6,7 +6,7 @@ public class FiscalPrinterException : Exception
     public PrinterStatus? Status { get; }
     public int ResultCode { get; }
 
-    public FiscalPrinterException(string message, byte command, PrinterStatus? status = null, int resultCode = 0)
+    public FiscalPrinterException(string message, byte command = 0, PrinterStatus? status = null, int resultCode = 0)
         : base(message)
     {
         Command = command;

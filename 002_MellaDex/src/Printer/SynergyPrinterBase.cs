@@ -164,7 +164,7 @@ public abstract class SynergyPrinterBase : ISynergyPrinter
     /// Holds the gate for all retries, so another caller waits until this command succeeds, fails
     /// or runs out of attempts.
     /// </summary>
-    protected EcrDeviceResult Execute(byte command, string data)
+    protected EcrDeviceResult Execute(byte command, string data = "")
     {
         _gate.Wait();
         try

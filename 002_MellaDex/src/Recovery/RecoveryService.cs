@@ -186,7 +186,7 @@ public class RecoveryService
                 // the two steps leaves the checkpoint in place.
                 await _jobStore.UpdateJobStatusAsync(
                     job.Id, "completed",
-                    fiscalDeviceNumber: fiscalNumber);
+                    fiscalNumber: fiscalNumber);
                 await _checkpointStore.ClearAsync(job.Id);
 
                 result.Action = RecoveryAction.Completed;
@@ -262,7 +262,7 @@ public class RecoveryService
                 var fiscalNumber = lastDoc.ToString();
                 await _jobStore.UpdateJobStatusAsync(
                     stuckJob.Id, "completed",
-                    fiscalDeviceNumber: fiscalNumber);
+                    fiscalNumber: fiscalNumber);
                 await _checkpointStore.ClearAsync(stuckJob.Id);
                 result.Action = RecoveryAction.Reconciled;
                 result.FiscalNumber = fiscalNumber;

@@ -50,9 +50,9 @@ public class PfPrinter : SynergyPrinterBase
         var parts = resp.Data.Split(',');
         return new TransactionInfo(
             IsOpen:        parts[0] == "1",
-            Items:         ParseInt(parts, 1),
-            Subtotal:      ParseDec(parts, 2),
-            PaidComplete:  ParseDec(parts, 3));
+            ItemCount:     ParseInt(parts, 1),
+            Amount:        ParseDec(parts, 2),
+            TenderAmount:  ParseDec(parts, 3));
     }
 
     // ── Fiscal receipt operations ─────────────────────────────────────────────
