@@ -136,6 +136,8 @@ app.MapPost("/admin/jobs", async (HttpRequest req) =>
     var seq = Interlocked.Increment(ref state.NextJob);
     var jobId = (string?)payload["job_id"] is { Length: > 0 } given ? given : seq.ToString();
     payload["job_id"] = jobId;
+    // Every job the server sends carries an idempotency key, so the agent's duplicate guard holds.
+    if ((string?)payload["idempotency_key"] is not { Length: > 0 }) payload["idempotency_key"] = "job-" + jobId;
     var job = new Job { JobId = jobId, Seq = seq, Payload = payload };
     state.Jobs[jobId] = job;
     var pushedTo = 0;

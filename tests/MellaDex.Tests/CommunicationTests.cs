@@ -11,6 +11,7 @@ using Microsoft.Extensions.Options;
 
 namespace MellaDex.Tests;
 
+[Collection("settings")]
 public class CommunicationTests
 {
     [Fact]
@@ -78,29 +79,19 @@ public class CommunicationTests
     }
 
     /// <summary>A loopback ActionCable server: runs the script for each accepted socket.</summary>
-    private sealed class CableServer : IDisposable
+    private sealed class CableServer : LoopbackServer
     {
-        private readonly HttpListener _listener = new();
-        public string Url { get; }
         public List<string> Received { get; } = new();
         public List<string> Queries { get; } = new();
 
-        public CableServer(Func<WebSocket, CableServer, Task> script)
+        public CableServer(Func<WebSocket, CableServer, Task> script) : base("cable")
         {
-            var port = 20000 + Random.Shared.Next(20000);
-            Url = $"http://127.0.0.1:{port}/cable/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
+            Handle = async ctx =>
             {
-                while (_listener.IsListening)
-                {
-                    var ctx = await _listener.GetContextAsync();
-                    lock (Queries) Queries.Add(ctx.Request.Url!.Query + " " + ctx.Request.Headers["Origin"]);
-                    var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
-                    _ = Task.Run(() => script(ws, this));
-                }
-            });
+                lock (Queries) Queries.Add(ctx.Request.Url!.Query + " " + ctx.Request.Headers["Origin"]);
+                var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+                _ = Task.Run(() => script(ws, this));
+            };
         }
 
         public static Task Send(WebSocket ws, object msg) =>
@@ -114,8 +105,6 @@ public class CommunicationTests
             lock (Received) Received.Add(text);
             return text;
         }
-
-        public void Dispose() => _listener.Close();
     }
 
     private static ActionCableClient Client(string url) => new(NullLogger<ActionCableClient>.Instance,

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using System.Text;
 using MellaDex.Communication;
 using MellaDex.Executor;
@@ -110,6 +112,103 @@ internal class StubHttp : HttpMessageHandler
 
     public static HttpResponseMessage Json(string json, HttpStatusCode code = HttpStatusCode.OK) =>
         new(code) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+}
+
+/// <summary>An HTTP server on a free loopback port; Handle answers each request.</summary>
+internal class LoopbackServer : IDisposable
+{
+    private readonly HttpListener _listener;
+    public string Url { get; }
+    public Func<HttpListenerContext, Task> Handle { get; set; } = _ => Task.CompletedTask;
+
+    public LoopbackServer(string path)
+    {
+        while (true)
+        {
+            Url = $"http://127.0.0.1:{Random.Shared.Next(20000, 40000)}/{path}/";
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(Url);
+            try { _listener.Start(); break; }
+            catch (HttpListenerException) { _listener.Close(); }
+        }
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                var ctx = await _listener.GetContextAsync();
+                _ = Task.Run(() => Handle(ctx));
+            }
+        });
+    }
+
+    public static async Task Reply(HttpListenerContext ctx, string json)
+    {
+        var bytes = Encoding.UTF8.GetBytes(json);
+        ctx.Response.ContentType = "application/json";
+        await ctx.Response.OutputStream.WriteAsync(bytes);
+        ctx.Response.Close();
+    }
+
+    public void Dispose() => _listener.Close();
+}
+
+/// <summary>
+/// A printer on a pseudo-terminal, answering from a <see cref="ScriptedPort"/>'s handlers, for
+/// tests that open the serial port as the agent does.
+/// </summary>
+internal sealed class PtyPrinter : IDisposable
+{
+    [DllImport("libc", SetLastError = true)]
+    private static extern int openpty(out int master, out int slave, IntPtr name, IntPtr termp, IntPtr winp);
+    [DllImport("libc")]
+    private static extern IntPtr ttyname(int fd);
+    [DllImport("libc")]
+    private static extern int close(int fd);
+
+    private readonly FileStream _master;
+    private readonly int _slave;
+    public ScriptedPort Script { get; } = new();
+    public string Path { get; }
+
+    public PtyPrinter()
+    {
+        if (openpty(out var master, out _slave, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero) != 0)
+            throw new InvalidOperationException("openpty failed");
+        Path = Marshal.PtrToStringAnsi(ttyname(_slave))!;
+        _master = new FileStream(new SafeFileHandle(master, true), FileAccess.ReadWrite, 1);
+        Script.Handlers[0x5A] = _ => "1.00,01-01-26,ABCD,00,SN0001,MK";
+        new Thread(Serve) { IsBackground = true }.Start();
+    }
+
+    private void Serve()
+    {
+        var frame = new List<byte>();
+        var buf = new byte[256];
+        while (true)
+        {
+            int n;
+            try { n = _master.Read(buf, 0, buf.Length); }
+            catch (IOException) { Thread.Sleep(20); continue; }
+            catch (ObjectDisposedException) { return; }
+            for (int i = 0; i < n; i++)
+            {
+                if (frame.Count == 0 && buf[i] != 0x01) continue;
+                frame.Add(buf[i]);
+                if (buf[i] != 0x03) continue;
+                Script.Write(frame.ToArray());
+                frame.Clear();
+                var reply = new List<byte>();
+                for (int b; (b = Script.ReadByte()) >= 0;) reply.Add((byte)b);
+                _master.Write(reply.ToArray());
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        _master.Dispose();
+        close(_slave);
+    }
 }
 
 /// <summary>The agent's own classes joined as the host joins them, over a scripted port.</summary>
