@@ -191,7 +191,7 @@ public class DiagnosticsViewModel : ViewModelBase
 
                 // Unsupported operations are reported with "[-]" instead of being sent to the
                 // printer.
-                if (printer.Supports(PrinterOperation.DeviceIdentification))
+                if (printer.Supports(PrinterOperation.DiagnosticInfo))
                 {
                     try
                     {
@@ -216,7 +216,7 @@ public class DiagnosticsViewModel : ViewModelBase
                 }
                 catch (Exception ex) { lines.Add($"[X] Status: {ex.Message}"); }
 
-                if (printer.Supports(PrinterOperation.TaxRatesQuery))
+                if (printer.Supports(PrinterOperation.TaxRates))
                 {
                     try
                     {
@@ -231,7 +231,7 @@ public class DiagnosticsViewModel : ViewModelBase
                     lines.Add("[-] Tax rates query: not available on this model");
                 }
 
-                if (printer.Supports(PrinterOperation.FreeRecordsQuery))
+                if (printer.Supports(PrinterOperation.FreeRecords))
                 {
                     try
                     {

@@ -109,7 +109,7 @@ public class LogViewModel : ViewModelBase
     private void CopyLogs()
     {
         var sb = new StringBuilder();
-        sb.AppendLine($"{AppVersion.AppName} {AppVersion.Current} — log export");
+        sb.AppendLine($"{ProductInfo.ProductName} {AppVersion.Current} — log export");
         // The "+" marks the level as a minimum. For example, "Warning" also includes Error and
         // Fatal.
         var levelLabel = _selectedLevel == "All" ? "all levels" : _selectedLevel + "+";

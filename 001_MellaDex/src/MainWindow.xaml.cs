@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MellaDex;
+
+public partial class MainWindow : Window
+{
+    public MainWindow() => InitializeComponent();
+}
