@@ -90,6 +90,32 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Sy250_PrintsAFiscalReceipt_WithThePfReceiptCommands()
+    {
+        using var rig = new Rig(sy250: true);
+        SellingPrinter(rig, 30m);
+        var result = await rig.Executor.ExecuteAsync(await rig.QueueAsync(Receipt), default);
+
+        Assert.Equal("000042", result.FiscalNumber);
+        Assert.Equal([0x30, 0x31, 0x31, 0x33, 0x35, 0x35, 0x38], rig.Port.Written.Select(f => f[3]));
+    }
+
+    [Fact]
+    public async Task Sy250_RefusesWhatItHasNoCommandFor_AndRoutesFmReportsToItsOwn()
+    {
+        using var rig = new Rig(sy250: true);
+        Assert.False(rig.Printer.Supports(MellaDex.Printer.PrinterOperation.DiagnosticReport));
+        var diagnostic = await rig.Executor.ExecuteAsync(await rig.QueueAsync("""{"job_id":"d","document_type":"diagnostic"}"""), default);
+        Assert.Equal("DiagnosticReport is not available on the SY-250", diagnostic.ErrorMessage);
+        Assert.Empty(rig.Port.Written);
+
+        rig.Printer.FmDetailedByNumberReport(1, 2);
+        rig.Port.Handlers[0x40] = _ => "77,141226";
+        Assert.Equal(77, rig.Printer.GetLastDocumentNumber());
+        Assert.Equal([0x5F, 0x40], rig.Port.Written.Select(f => f[3]));
+    }
+
+    [Fact]
     public async Task Reports_ReturnWhatThePrinterCounted_AndAReportWithoutDatesFails()
     {
         using var rig = new Rig();

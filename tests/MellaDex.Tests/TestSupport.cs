@@ -8,6 +8,7 @@ using MellaDex.Executor;
 using MellaDex.Models;
 using MellaDex.Printer;
 using MellaDex.Printer.Pf;
+using MellaDex.Printer.Sy250;
 using MellaDex.Storage;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -224,11 +225,13 @@ internal class Rig : IDisposable
     public ApiClient Api { get; }
     public PrintJobExecutor Executor { get; }
 
-    public Rig()
+    public Rig(bool sy250 = false)
     {
         var opts = Options.Create(Config);
         Port.Handlers[0x5A] = _ => "1.00,01-01-26,ABCD,00,SN0001,MK";
-        Printer = new PfPrinter(NullLogger<PfPrinter>.Instance, opts, new PortKeeper(new SynergyProtocol(Port)));
+        var device = new PortKeeper(new SynergyProtocol(Port));
+        Printer = sy250 ? new Sy250Printer(NullLogger<Sy250Printer>.Instance, opts, device)
+            : new PfPrinter(NullLogger<PfPrinter>.Instance, opts, device);
         Store = new LocalJobStore(NullLogger<LocalJobStore>.Instance,
             Options.Create(new StorageConfig { DatabasePath = TestEnv.TempDb() }));
         Store.InitializeAsync().GetAwaiter().GetResult();

@@ -3,6 +3,7 @@ using MellaDex.Executor;
 using MellaDex.Models;
 using MellaDex.Printer;
 using MellaDex.Printer.Pf;
+using MellaDex.Printer.Sy250;
 using MellaDex.Recovery;
 using MellaDex.Services;
 using MellaDex.Storage;
@@ -85,6 +86,7 @@ public class AgentEngine
         services.AddSingleton<ISynergyPrinter>(sp => sp.GetRequiredService<IOptions<AgentConfig>>().Value.PrinterModel switch
         {
             "PF550" or "PF700" => ActivatorUtilities.CreateInstance<PfPrinter>(sp),
+            "SY250" => ActivatorUtilities.CreateInstance<Sy250Printer>(sp),
             var model => throw new NotSupportedException($"Printer model '{model}' is not supported"),
         });
         services.AddSingleton<LocalJobStore>();
