@@ -6,7 +6,7 @@ namespace MellaDex.Printer;
 /// </summary>
 public class PrinterStatus
 {
-    /// <summary>The status bytes as received, before any flag was read.</summary>
+    /// <summary>The status bytes the flags were read from.</summary>
     public byte[] RawBytes { get; }
 
     public PrinterStatus(byte[] rawBytes)
