@@ -43,12 +43,7 @@ internal class ScriptedPort : Win32Serial
     public Queue<byte[]> Before { get; } = new();
     /// <summary>How many of the next frames are answered with a lone NAK.</summary>
     public int NakNext { get; set; }
-    public bool Open_ { get; set; } = true;
-
-    public override bool IsOpen => Open_;
-    public override void Open(string portName, int baudRate) => Open_ = true;
-    public override void Close() => Open_ = false;
-    public override void Dispose() { }
+    public override bool IsOpen => true;
 
     public override void Write(byte[] frame)
     {

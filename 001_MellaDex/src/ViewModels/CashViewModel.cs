@@ -36,8 +36,11 @@ public class CashViewModel : PrinterActionViewModelBase
             Result = "[X] Enter an amount such as 100.00";
             return;
         }
-        Result = await RunAsync(p => p.CashInOut(sign * amount) is var r
-            ? $"[OK] Cash {(sign > 0 ? "in" : "out")} {amount:F2} — in drawer {r.CashSum}, service in {r.ServiceIn}, out {r.ServiceOut}" : "");
+        Result = await RunAsync(p =>
+        {
+            var r = p.CashInOut(sign * amount);
+            return $"[OK] Cash {(sign > 0 ? "in" : "out")} {amount:F2} — in drawer {r.CashSum}, service in {r.ServiceIn}, out {r.ServiceOut}";
+        });
     }
 
     protected override void RefreshCapabilities()

@@ -18,10 +18,16 @@ public class ReportsViewModel : PrinterActionViewModelBase
         FmDetailedByDateCommand = Command(p => { p.FmDetailedByDateReport(StartDate, EndDate); return "[OK] FM detailed report printed"; });
         FmShortByNumberCommand = Command(p => { p.FmShortByNumberReport(StartNumber, EndNumber); return "[OK] FM short report printed"; });
         FmDetailedByNumberCommand = Command(p => { p.FmDetailedByNumberReport(StartNumber, EndNumber); return "[OK] FM detailed report printed"; });
-        DailySumsCommand = Command(p => p.GetDailySums() is var s
-            ? $"Total {s.Total}, storno {s.StornoTotal}, fiscal receipts {s.FiscalCount}, storno receipts {s.StornoCount}" : "");
-        PaymentBreakdownCommand = Command(p => p.GetPaymentBreakdown() is var b
-            ? $"Cash {b.Cash}, credit {b.Credit}, debit {b.Debit}, cheque {b.Cheque}, closure #{b.ClosureNumber}, next receipt #{b.NextReceipt}" : "");
+        DailySumsCommand = Command(p =>
+        {
+            var s = p.GetDailySums();
+            return $"Total {s.Total}, storno {s.StornoTotal}, fiscal receipts {s.FiscalCount}, storno receipts {s.StornoCount}";
+        });
+        PaymentBreakdownCommand = Command(p =>
+        {
+            var b = p.GetPaymentBreakdown();
+            return $"Cash {b.Cash}, credit {b.Credit}, debit {b.Debit}, cheque {b.Cheque}, closure #{b.ClosureNumber}, next receipt #{b.NextReceipt}";
+        });
         LastDocumentNumberCommand = Command(p => $"Last document #{p.GetLastDocumentNumber()}");
         RefreshCapabilities();
     }
