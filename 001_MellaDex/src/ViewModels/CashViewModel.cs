@@ -31,7 +31,7 @@ public class CashViewModel : PrinterActionViewModelBase
 
     private async Task CashAsync(int sign)
     {
-        if (!decimal.TryParse(Amount, NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
+        if (!decimal.TryParse(Amount, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var amount) || amount <= 0)
         {
             Result = "[X] Enter an amount such as 100.00";
             return;
