@@ -73,8 +73,15 @@ public class ConfigViewModel : ViewModelBase
     {
         get => _serverDomain;
         // Every assignment is normalized, so ServerDomain always holds a bare lower-case host and
-        // is never empty.
-        set => SetField(ref _serverDomain, NormalizeDomain(value));
+        // is never empty. The derived URLs are announced with it.
+        set
+        {
+            if (SetField(ref _serverDomain, NormalizeDomain(value)))
+            {
+                OnPropertyChanged(nameof(ApiUrl));
+                OnPropertyChanged(nameof(WsUrl));
+            }
+        }
     }
 
     public string ApiUrl => $"https://{ServerDomain}/api/v1";
@@ -168,6 +175,8 @@ public class ConfigViewModel : ViewModelBase
 
     private void RefreshPorts()
     {
+        // Clearing the list empties the box's text, and with it ComPort, so the choice is kept aside.
+        var chosen = ComPort;
         ComPorts.Clear();
         try
         {
@@ -181,6 +190,7 @@ public class ConfigViewModel : ViewModelBase
         if (ComPorts.Count == 0)
             ComPorts.Add("COM1");
 
+        ComPort = chosen;
         if (!ComPorts.Contains(ComPort))
             ComPort = ComPorts[0];
     }
