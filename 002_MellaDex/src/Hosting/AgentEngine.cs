@@ -53,9 +53,10 @@ public class AgentEngine
         try
         {
             if (_host == null) return;
-            await _host.StopAsync();
-            _host.Dispose();
+            var host = _host;
+            await host.StopAsync();
             _host = null;
+            host.Dispose();
         }
         finally { _lifecycle.Release(); }
     }
