@@ -8,7 +8,18 @@ public static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        VelopackApp.Build().Run();
+        VelopackApp.Build()
+            // The first run after install registers autostart, unless the user has turned it off.
+            .OnFirstRun(_ =>
+            {
+                try
+                {
+                    if (!File.Exists(AutostartHelper.DisabledFlagPath))
+                        AutostartHelper.Enable(Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "melladex.exe"));
+                }
+                catch { /* ignore startup registration failures */ }
+            })
+            .Run();
         var app = new App();
         app.InitializeComponent();
         app.Run();
