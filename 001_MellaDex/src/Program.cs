@@ -1,3 +1,4 @@
+using MellaDex.ViewModels;
 using Velopack;
 
 namespace MellaDex;
@@ -12,12 +13,7 @@ public static class Program
             // The first run after install registers autostart, unless the user has turned it off.
             .OnFirstRun(_ =>
             {
-                try
-                {
-                    if (!File.Exists(AutostartHelper.DisabledFlagPath))
-                        AutostartHelper.Enable(Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "melladex.exe"));
-                }
-                catch { /* ignore startup registration failures */ }
+                if (!File.Exists(AutostartHelper.DisabledFlagPath)) ConfigViewModel.SetAutoStart(true);
             })
             .Run();
         var app = new App();

@@ -359,7 +359,7 @@ public class ConfigViewModel : ViewModelBase
         TillNumber = "1";
     }
 
-    private static void SetAutoStart(bool enable)
+    internal static void SetAutoStart(bool enable)
     {
         try
         {
