@@ -60,6 +60,17 @@ public class PrinterTests
     }
 
     [Fact]
+    public void TruncatedAnswer_IsNotTakenAsTheAnswer_AndTheSameFrameIsResent()
+    {
+        var (port, protocol) = Protocol();
+        port.Before.Enqueue(new byte[] { 0x01, 0x2A, 0x20, 0x03 });
+        var result = protocol.WriteCommand(0x4A, "");
+        Assert.Equal("ok", result.Data);
+        Assert.Equal(2, port.Written.Count);
+        Assert.Equal(port.Written[0], port.Written[1]);
+    }
+
+    [Fact]
     public void Status_FlagsComeFromTheirBits_AndShortInputIsPadded()
     {
         var s = PfPrinterStatus.Parse(new byte[] { 0x00, 0x08, 0x09, 0x00, 0x10, 0x08 });
@@ -70,6 +81,8 @@ public class PrinterTests
         Assert.True(s.IsFmFull);
         Assert.True(s.HasFatalError);
         Assert.True(s.IsFiscalized);
+        Assert.True(s.IsFmFormatted);
+        Assert.False(PfPrinterStatus.Parse(new byte[] { 0, 0, 0, 0, 0, 0x02 }).IsFmFormatted);
         Assert.Contains("NoPaper", s.ToString());
 
         var empty = PfPrinterStatus.Parse(new byte[] { 0x01 });
@@ -77,7 +90,7 @@ public class PrinterTests
         Assert.True(empty.SyntaxError);
         Assert.True(empty.HasPaper);
         Assert.False(empty.HasFatalError);
-        Assert.Equal("OK", PfPrinterStatus.Parse(null!).ToString());
+        Assert.Equal("IsFmFormatted", PfPrinterStatus.Parse(null!).ToString());
     }
 
     [Fact]

@@ -135,7 +135,9 @@ public class SynergyProtocol : IEcrDevice, IDisposable
                 response = ReadResponse();
             }
 
-            if (response == null)
+            // A headerless (truncated or unterminated) answer counts as a timeout, so the same
+            // frame is resent.
+            if (response == null || (!response.NakReceived && !response.HasHeader))
             {
                 Log.Warning("SynergyProtocol: timeout on cmd=0x{Cmd:X2} (NAK retry {R})",
                             command, nakRetries);

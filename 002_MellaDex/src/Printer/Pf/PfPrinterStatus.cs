@@ -51,9 +51,7 @@ public class PfPrinterStatus : PrinterStatus
         // ── Byte 5 ───────────────────────────────────────────────────────────
 
         IsFmReadOnly         = Bit(rawBytes[5], 0);  // Synergy s40 FM Read-Only
-        // Bit 1 is set when memory is not formatted, so a true value here means unformatted
-        // despite the property name.
-        IsFmFormatted        = Bit(rawBytes[5], 1);  // Synergy s41 FM Not Formatted
+        IsFmFormatted        = !Bit(rawBytes[5], 1); // Synergy s41 FM Not Formatted
         IsFiscalized         = Bit(rawBytes[5], 3);  // Synergy s43 Fiscalized
         // Bits 4 and 5 of byte 5 are read without a matching Synergy label.
         HasTaxRatesSet       = Bit(rawBytes[5], 4);
