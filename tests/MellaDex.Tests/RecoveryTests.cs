@@ -34,26 +34,33 @@ public class RecoveryTests
         Assert.Null(await rig.Checkpoints.LoadAsync(id));
     }
 
-    [Fact]
-    public async Task OpenReceiptBeforePayment_IsVoidedWithTheBalance_AndTheJobRequeued()
+    [Theory]
+    [InlineData("1,1,1000,400", "P6.00", false)] // the void fiscalizes the sale, so it is not printed again
+    [InlineData("1,0,0,0", "P0.00", true)]
+    public async Task OpenReceiptBeforePayment_IsVoidedWithTheBalance_AndRequeuedOnlyWhenItHeldNoSale(
+        string transaction, string payment, bool requeued)
     {
         var (rig, recovery, id) = await StuckAsync("items", receiptOpen: true);
         using var _ = rig;
+        rig.Port.Handlers[0x4C] = _ => transaction;
         await recovery.RecoverAsync(default);
 
         Assert.Equal(RecoveryAction.VoidAndRequeue, recovery.LastResult.Action);
-        Assert.Contains(rig.Port.Written, f => f[3] == 0x35 && System.Text.Encoding.ASCII.GetString(ScriptedPort.Data(f)) == "P6.00");
+        Assert.Contains(rig.Port.Written, f => f[3] == 0x35 && System.Text.Encoding.ASCII.GetString(ScriptedPort.Data(f)) == payment);
         var jobs = await rig.Store.GetAllJobsAsync();
         Assert.Equal("RECOVERED_VOID", jobs.Single(j => j.Id == id).ErrorCode);
-        Assert.Equal("pending", jobs.Single(j => j.Id == recovery.LastResult.RequeuedJobId).Status);
+        Assert.Equal(requeued, recovery.LastResult.RequeuedJobId != null);
+        Assert.Equal(requeued ? 2 : 1, jobs.Count);
+        if (requeued) Assert.Equal("pending", jobs.Single(j => j.Id == recovery.LastResult.RequeuedJobId).Status);
     }
 
     [Theory]
-    [InlineData("fiscal_receipt", RecoveryAction.Reconciled, "completed")]
-    [InlineData("cash_in", RecoveryAction.ManualReview, "failed")]
-    public async Task JobStuckInPrinting_WithTheReceiptClosed_IsReconciledOrLeftForReview(string type, RecoveryAction action, string status)
+    [InlineData("fiscal_receipt", "closing", RecoveryAction.Reconciled, "completed")]
+    [InlineData("fiscal_receipt", "items", RecoveryAction.ManualReview, "failed")]
+    [InlineData("cash_in", null, RecoveryAction.ManualReview, "failed")]
+    public async Task JobStuckInPrinting_WithTheReceiptClosed_IsReconciledOrLeftForReview(string type, string? checkpoint, RecoveryAction action, string status)
     {
-        var (rig, recovery, _) = await StuckAsync(null, receiptOpen: false, type);
+        var (rig, recovery, _) = await StuckAsync(checkpoint, receiptOpen: false, type);
         using var __ = rig;
         await recovery.RecoverAsync(default);
 

@@ -14,9 +14,10 @@ namespace MellaDex.Recovery;
 ///    a. Load checkpoint for the stuck job
 ///    b. If checkpoint shows payment was completed, close the receipt
 ///    c. Otherwise, tender the remaining amount and close the receipt
-///    d. Mark job as failed with RECOVERED_* error code and re-queue it
+///    d. Mark job as failed with RECOVERED_* error code, and re-queue it only when the closed
+///       receipt held no sale (otherwise that sale is already fiscalized)
 /// 2. If printer is fine but a job is stuck in "printing":
-///    a. Use the last document number and daily sums to reconcile the job
+///    a. Use the checkpoint, the last document number and daily sums to reconcile the job
 ///    b. Mark stuck job as completed (if reconciled) or failed
 /// </summary>
 public class RecoveryService
@@ -127,7 +128,7 @@ public class RecoveryService
             else
             {
                 // No checkpoint — extreme edge case (crash between StartReceipt and first save).
-                // Void the open receipt and re-queue.
+                // Void the open receipt and fail the job (re-queued only if the receipt held no sale).
                 _logger.LogWarning(
                     "Job {Id} stuck with no checkpoint — voiding receipt",
                     stuckJob.Id);
@@ -243,6 +244,7 @@ public class RecoveryService
             stuckJob.Id);
 
         result.StuckJobId = stuckJob.Id;
+        var checkpoint = await _checkpointStore.LoadAsync(stuckJob.Id);
 
         // Get the last fiscal document number
         try
@@ -254,10 +256,10 @@ public class RecoveryService
                 "Printer: lastDoc={Doc} dailyTotal={Total} fiscCount={Fisc} stornoCount={Storno}",
                 lastDoc, sums.Total, sums.FiscalCount, sums.StornoCount);
 
-            // Simple reconciliation: if we have fiscal documents and the stuck job
-            // was a fiscal_receipt or storno_receipt, assume it completed.
+            // A fiscal_receipt or storno_receipt is taken as completed only when its checkpoint
+            // shows the close was sent; the last document is then its own.
             if (stuckJob.DocumentType is "fiscal_receipt" or "storno_receipt"
-                && (sums.FiscalCount + sums.StornoCount > 0))
+                && (sums.FiscalCount + sums.StornoCount > 0) && checkpoint?.State == "closing")
             {
                 var fiscalNumber = lastDoc.ToString();
                 await _jobStore.UpdateJobStatusAsync(
@@ -374,13 +376,14 @@ public class RecoveryService
         await _checkpointStore.ClearAsync(job.Id);
 
 
-        // With no message there is nothing to requeue, so RequeuedJobId keeps its default while
-        // the job stays failed.
+        // The void closes the receipt by paying it, which fiscalizes any sale on it, so only a
+        // receipt that held no sale is printed again. Otherwise, or with no message, RequeuedJobId
+        // keeps its default while the job stays failed.
         var msg = job.GetMessage();
-        if (msg != null)
+        if (msg != null && result.TransactionStatus?.ItemCount == 0)
         {
             // Use empty key to bypass the stable-hash guard — we want a fresh job,
-            // not a duplicate-rejection. The original receipt was voided/closed above,
+            // not a duplicate-rejection. The receipt closed above held no sale,
             // so this is a genuinely new print attempt.
             msg.IdempotencyKey = "";
             // The requeued copy gets its own row id, and the summary logs it next to the original.
