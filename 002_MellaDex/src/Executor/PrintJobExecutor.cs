@@ -43,7 +43,7 @@ public class PrintJobExecutor
         _logger.LogInformation("Executing job {Id} (remote={RemoteId}) type={Type}",
             job.Id, job.RemoteId, job.Type);
 
-        PrintJobResult result;
+        PrintJobResult? result = null;
         try
         {
             // Id must parse as a long; a non-numeric Id throws here and the catch marks the job
@@ -70,9 +70,10 @@ public class PrintJobExecutor
         {
             _logger.LogError(ex, "Failed to execute job {Id}", job.Id);
             // The catch also covers a failure in the status update itself, so that update is
-            // attempted again with the exception text.
-            await _jobStore.UpdateJobStatusAsync(long.Parse(job.Id), "failed", null, null, ex.Message, null);
-            result = new PrintJobResult { JobId = job.Id, Success = false, ErrorMessage = ex.Message };
+            // attempted again with the exception text. A printed result is still the one reported.
+            try { await _jobStore.UpdateJobStatusAsync(long.Parse(job.Id), "failed", null, null, ex.Message, null); }
+            catch (Exception storeEx) { _logger.LogError(storeEx, "Failed to store the failure of job {Id}", job.Id); }
+            result ??= new PrintJobResult { JobId = job.Id, Success = false, ErrorMessage = ex.Message };
         }
 
         // Report back to Rails whenever the job has a remote id.

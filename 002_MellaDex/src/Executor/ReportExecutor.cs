@@ -22,9 +22,8 @@ public class ReportExecutor
     private readonly CheckpointStore _checkpointStore;
 
     /// <summary>
-    /// The names are matched case-insensitively here, but the switch in ExecuteAsync compares them
-    /// exactly, so a type that differs only in case passes IsReportType and then ends in the
-    /// unknown-type result.
+    /// The names are matched case-insensitively here, and ExecuteAsync switches on the lower-case
+    /// form, so a type that differs only in case runs as its listed name.
     /// </summary>
     private static readonly HashSet<string> ReportTypes = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -64,7 +63,7 @@ public class ReportExecutor
 
         _logger.LogInformation("Job {Id}: executing report type={Type}", job.Id, job.Type);
 
-        switch (job.Type)
+        switch (job.Type.ToLowerInvariant())
         {
             case "x_report":
                 _printer.DailyXReport();

@@ -337,12 +337,11 @@ public class AgentWorker : BackgroundService
             if (now - lastUpdateCheck >= UpdateCheckInterval)
             {
                 lastUpdateCheck = now;
-                // Errors other than cancellation are not caught here, so they become unobserved
-                // task exceptions.
                 _ = Task.Run(async () =>
                 {
                     try { await CheckForUpdatesAsync(ct); }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+                    catch (Exception ex) { _logger.LogWarning(ex, "Periodic update check failed"); }
                 }, ct);
             }
 

@@ -453,7 +453,7 @@ LIMIT @limit";
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = @"SELECT
     COUNT(*) AS total,
-    COALESCE(SUM(CASE WHEN status = 'completed' OR status = 'failed' AND synced_at IS NOT NULL THEN 1 ELSE 0 END), 0) AS completed,
+    COALESCE(SUM(CASE WHEN status = 'completed' THEN 1 ELSE 0 END), 0) AS completed,
     COALESCE(SUM(CASE WHEN status = 'failed' THEN 1 ELSE 0 END), 0) AS failed,
     COALESCE(SUM(CASE WHEN status IN ('completed','failed') AND synced_at IS NULL THEN 1 ELSE 0 END), 0) AS pending_sync,
     COALESCE(SUM(CASE WHEN status = 'pending' THEN 1 ELSE 0 END), 0) AS pending,
