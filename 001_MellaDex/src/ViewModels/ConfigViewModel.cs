@@ -208,13 +208,17 @@ public class ConfigViewModel : ViewModelBase
             if (root.TryGetProperty("Agent", out var agent))
             {
                 ComPort = agent.TryGetProperty("ComPort", out var cp) ? cp.GetString() ?? "COM1" : "COM1";
-                // BaudRate must be a JSON number. A string value throws here, and the outer
-                // handler then leaves PrinterModel, ServerDomain and Token at their current
-                // values.
-                BaudRate = agent.TryGetProperty("BaudRate", out var br) ? br.GetInt32().ToString() : "9600";
+                // BaudRate may be a JSON number or a string.
+                BaudRate = agent.TryGetProperty("BaudRate", out var br)
+                    ? br.ValueKind == JsonValueKind.String ? br.GetString() ?? "9600" : br.GetInt32().ToString()
+                    : "9600";
                 PrinterModel = agent.TryGetProperty("PrinterModel", out var pm) ? pm.GetString() ?? "PF550" : "PF550";
                 ServerDomain = agent.TryGetProperty("ApiUrl", out var au) ? NormalizeDomain(au.GetString()) : DefaultDomain;
                 Token = agent.TryGetProperty("Token", out var tk) ? tk.GetString() ?? "" : "";
+                OperatorCode = agent.TryGetProperty("OperatorCode", out var oc) ? oc.GetString() ?? "1" : "1";
+                OperatorPassword = agent.TryGetProperty("OperatorPassword", out var op) ? op.GetString() ?? "0000" : "0000";
+                TillNumber = agent.TryGetProperty("TillNumber", out var tn) ? tn.GetString() ?? "1" : "1";
+                StartMinimized = agent.TryGetProperty("StartMinimized", out var sm) && sm.GetBoolean();
             }
 
             // Normalize legacy settings (SY250/PF550 without dash) to display format
@@ -340,6 +344,10 @@ public class ConfigViewModel : ViewModelBase
         writer.WriteString("ComPort", ComPort);
         // An unparseable BaudRate is saved as 9600.
         writer.WriteNumber("BaudRate", int.TryParse(BaudRate, out var br) ? br : 9600);
+        writer.WriteString("OperatorCode", OperatorCode);
+        writer.WriteString("OperatorPassword", OperatorPassword);
+        writer.WriteString("TillNumber", TillNumber);
+        writer.WriteBoolean("StartMinimized", StartMinimized);
         writer.WriteEndObject();
     }
 

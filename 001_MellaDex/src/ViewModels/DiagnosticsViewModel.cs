@@ -296,7 +296,7 @@ public class DiagnosticsViewModel : ViewModelBase
                         var saasUrl = agenConfig.SaasUrl.TrimEnd('/');
                         var sep = saasUrl.Contains('?') ? "&" : "?";
                         var testUri = new Uri($"{saasUrl}{sep}token={Uri.EscapeDataString(agenConfig.Token)}");
-                        lines.Add($"    Connecting to {testUri}...");
+                        lines.Add($"    Connecting to {saasUrl}...");
 
                         // Match Origin header to SaaS URL — Rails CSRF validation requires it
                         try
