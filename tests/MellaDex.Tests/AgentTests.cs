@@ -59,7 +59,9 @@ public class AgentTests
         await rig.Store.InsertJobAsync(new PrintJobMessage { JobId = "f", DocumentType = "fm_short_by_number" });
 
         await consumer.ProcessAsync((await rig.Store.GetNextPendingJobAsync())!, default);
-        Assert.Equal("pending", (await rig.Store.GetAllJobsAsync()).Single().Status);
+        var retried = (await rig.Store.GetAllJobsAsync()).Single();
+        // The failure was reported; the retry's own result is left for sync again.
+        Assert.Equal(("pending", null), (retried.Status, retried.SyncedAt));
         Assert.Null(await rig.Store.GetNextPendingJobAsync());
 
         await rig.Store.ResetToPendingAsync((await rig.Store.GetAllJobsAsync()).Single().Id, DateTime.UtcNow.AddSeconds(-1));

@@ -231,7 +231,7 @@ WHERE id = @id";
 
             await using var cmd = conn.CreateCommand();
             cmd.CommandText = @"UPDATE print_jobs
-SET status = 'pending', next_retry_at = @retry, updated_at = @now
+SET status = 'pending', next_retry_at = @retry, synced_at = NULL, updated_at = @now
 WHERE id = @id";
             cmd.Parameters.AddWithValue("@id", id);
             // Pass a UTC time so the string lines up with UtcNow() in GetNextPendingJobAsync. A
@@ -485,11 +485,11 @@ FROM print_jobs";
             await using var cmd = conn.CreateCommand();
             // Only rows in 'failed' are changed, so calling this for any other status does
             // nothing. The attempt count restarts at 0 and the retry delay is cleared, which makes
-            // the job due at once.
+            // the job due at once; the sync mark is cleared so its new result is reported.
             cmd.CommandText = @"UPDATE print_jobs
 SET status = 'pending', attempt_count = 0,
     error_code = NULL, error_message = NULL, raw_response = NULL,
-    next_retry_at = NULL, updated_at = @now
+    next_retry_at = NULL, synced_at = NULL, updated_at = @now
 WHERE id = @id AND status = 'failed'";
             cmd.Parameters.AddWithValue("@id", id);
             cmd.Parameters.AddWithValue("@now", UtcNow());
