@@ -109,7 +109,7 @@ public abstract class SynergyPrinterBase : ISynergyPrinter
                     var result = Ping();
                     // Result status 0 or 1 counts as a live printer; any other value, or an
                     // exception from Ping, leads to another attempt.
-                    if (result.ResultStatus == 1 || result.ResultStatus == 0)
+                    if (result.ResultStatus == EcrResultCodes.Ok || result.ResultStatus == EcrResultCodes.Unknown)
                     {
                         IsConnected = true;
                         Logger.LogInformation(
@@ -177,7 +177,7 @@ public abstract class SynergyPrinterBase : ISynergyPrinter
                 var raw = Ecr.WriteCommand(command, data);
 
                 // Retry on timeout
-                if (raw.ResultStatus == 3 && attempt < CommandRetries)
+                if (raw.ResultStatus == EcrResultCodes.TimeoutReading && attempt < CommandRetries)
                 {
                     Logger.LogWarning("cmd 0x{Cmd:X2} timeout (attempt {A}/{Max}), retrying...",
                         command, attempt, CommandRetries);
@@ -212,7 +212,7 @@ public abstract class SynergyPrinterBase : ISynergyPrinter
 
                 var raw = Ecr.WriteCommand(command, data);
 
-                if (raw.ResultStatus == 3 && attempt < CommandRetries)
+                if (raw.ResultStatus == EcrResultCodes.TimeoutReading && attempt < CommandRetries)
                 {
                     Logger.LogWarning("cmd 0x{Cmd:X2} timeout (attempt {A}/{Max}), retrying...",
                         command, attempt, CommandRetries);
@@ -242,7 +242,7 @@ public abstract class SynergyPrinterBase : ISynergyPrinter
         Logger.LogDebug("RX cmd=0x{Cmd:X2} status={Status} data={Data}",
             command, status, result.Data);
 
-        if (result.ResultStatus != 1 && result.ResultStatus != 0)
+        if (result.ResultStatus != EcrResultCodes.Ok && result.ResultStatus != EcrResultCodes.Unknown)
         {
             throw new FiscalPrinterException(
                 $"Command 0x{command:X2} failed with result status {result.ResultStatus}",

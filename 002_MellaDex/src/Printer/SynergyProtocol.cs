@@ -103,8 +103,7 @@ public class SynergyProtocol : IEcrDevice, IDisposable
         byte seq = _seq;
         byte[] frame = BuildFrame(command, data, seq);
 
-        string frameHex = FormatHex(frame);
-        Log.Information("TX: {Hex}", frameHex);
+        Log.Information("TX: {Hex}", FormatHex(frame));
 
         for (int nakRetries = 0; nakRetries <= MaxNakRetries; nakRetries++)
         {
@@ -142,7 +141,7 @@ public class SynergyProtocol : IEcrDevice, IDisposable
                 Log.Warning("SynergyProtocol: timeout on cmd=0x{Cmd:X2} (NAK retry {R})",
                             command, nakRetries);
                 if (nakRetries >= MaxNakRetries)
-                    return new EcrDeviceResult("", "", 3, new byte[6]);
+                    return new EcrDeviceResult("", "", EcrResultCodes.TimeoutReading, new byte[6]);
                 continue;
             }
 
@@ -169,11 +168,11 @@ public class SynergyProtocol : IEcrDevice, IDisposable
             string dataStr = response.Data;
             Log.Information("RX: cmd=0x{Cmd:X2} data=\"{Data}\" status=[{Status}]",
                 command, dataStr, string.Join(",", response.StatusBytes.Select(b => $"0x{b:X2}")));
-            return new EcrDeviceResult(dataStr, "", 1, response.StatusBytes);
+            return new EcrDeviceResult(dataStr, "", EcrResultCodes.Ok, response.StatusBytes);
         }
 
-        // Status 2 means every attempt ended in NAK.
-        return new EcrDeviceResult("", "", 2, new byte[6]);
+        // Every attempt ended in NAK.
+        return new EcrDeviceResult("", "", EcrResultCodes.NakReceived, new byte[6]);
     }
 
     internal static byte[] BuildFrame(byte command, byte[] data, byte seq)
@@ -251,7 +250,7 @@ public class SynergyProtocol : IEcrDevice, IDisposable
             // NAK means the printer rejected the frame and wants it resent.
             if (raw == NAK) return new SynergyResponse { NakReceived = true };
 
-            if (raw == 0x01) return ParseResponseFrame();
+            if (raw == SOH) return ParseResponseFrame();
 
             Log.Warning("SynergyProtocol: unexpected byte 0x{B:X2}", raw);
         }
@@ -264,8 +263,7 @@ public class SynergyProtocol : IEcrDevice, IDisposable
         // rest[2] the command.
         byte[] rest = _serial!.ReadUntilTerminator(256);
 
-        string rawHex = "01 " + FormatHex(rest);
-        Log.Information("RX: {Hex}", rawHex);
+        Log.Information("RX: {Hex}", "01 " + FormatHex(rest));
 
         if (rest.Length < 10)
         {

@@ -28,7 +28,7 @@ public class PfPrinter : SynergyPrinterBase
     // ── Wake-up ──────────────────────────────────────────────────────────────
 
     // A Diagnostic command (0x5A,"1") serves as the wake-up probe.
-    protected override EcrDeviceResult Ping() => Ecr.WriteCommand(0x5A, "1");
+    protected override EcrDeviceResult Ping() => Ecr.WriteCommand(PfCmd.DiagnosticInfo, "1");
 
     // ── Status ───────────────────────────────────────────────────────────────
 
@@ -38,13 +38,13 @@ public class PfPrinter : SynergyPrinterBase
     {
         // Status bytes come from the response of any command; 0x4A is used here only to get a
         // fresh set of them.
-        var resp = Execute(0x4A);
+        var resp = Execute(PfCmd.GetStatus);
         return PfPrinterStatus.Parse(resp.Status);
     }
 
     public override TransactionInfo GetTransactionStatus()
     {
-        var resp = Execute(0x4C);
+        var resp = Execute(PfCmd.TransactionStatus);
         // Reply is "open,items,subtotal,paid"; a missing field falls to ParseInt/ParseDec rather
         // than the indexer, but field 0 must exist.
         var parts = resp.Data.Split(',');
@@ -61,7 +61,7 @@ public class PfPrinter : SynergyPrinterBase
     {
         // Operator code, password and till go out as one comma-separated field, e.g. "1,1,1".
         var cmd  = $"{operatorCode},{password},{tillNumber}";
-        var resp = Execute(0x30, cmd);
+        var resp = Execute(PfCmd.OpenFiscalReceipt, cmd);
         var data = resp.Data.Split(',');
         // The reply's first two comma fields are mapped in order onto the result.
         return new ReceiptOpenResult(ParseInt(data, 0), ParseInt(data, 1));
@@ -102,7 +102,7 @@ public class PfPrinter : SynergyPrinterBase
         // above or the array overflows.
         var i = 0;
         Array.Copy(descBytes, 0, payload, i, descBytes.Length); i += descBytes.Length;
-        payload[i++] = (byte)0x09;                             // TAB — end of description
+        payload[i++] = 0x09;                                   // TAB — end of description
 
         if (mkProduct)
             payload[i++] = (byte)'@';
@@ -113,14 +113,14 @@ public class PfPrinter : SynergyPrinterBase
 
         // Send the raw byte[] variant so the tax-group byte goes out unchanged
         // rather than through a string re-encoding.
-        ExecuteBytes(0x31, payload);
+        ExecuteBytes(PfCmd.RegisterSale, payload);
     }
 
     public override SubtotalResult Subtotal(bool print = false, bool display = false)
     {
         // Two flag characters, print then display, e.g. print only gives "10".
         var cmd  = (print ? '1' : '0') + (display ? '1' : '0').ToString();
-        var resp = Execute(0x33, cmd);
+        var resp = Execute(PfCmd.Subtotal, cmd);
         var d    = resp.Data.Split(',');
         return new SubtotalResult(ParseDec(d, 0), ParseDec(d, 1), ParseDec(d, 2),
                                    ParseDec(d, 3), ParseDec(d, 4));
@@ -131,7 +131,7 @@ public class PfPrinter : SynergyPrinterBase
         // Mode character comes first, then the amount, e.g. 'P' and 12.50 give "P" plus the
         // formatted price.
         var cmd  = mode + FormatPrice(amount);
-        var resp = Execute(0x35, cmd);
+        var resp = Execute(PfCmd.Payment, cmd);
         var body = resp.Data.Trim();
 
         // First byte is the completion status; 'F' when the device returns nothing.
@@ -154,7 +154,7 @@ public class PfPrinter : SynergyPrinterBase
 
     public override ReceiptCloseResult CloseReceipt()
     {
-        var resp = Execute(0x38);
+        var resp = Execute(PfCmd.CloseFiscalReceipt);
         var d    = resp.Data.Split(',');
         return new ReceiptCloseResult(ParseInt(d, 0), ParseInt(d, 1));
     }
@@ -164,12 +164,12 @@ public class PfPrinter : SynergyPrinterBase
     public override ReceiptOpenResult OpenStornoReceipt(int operatorCode, string password, int tillNumber)
     {
         var cmd  = $"{operatorCode},{password},{tillNumber}";
-        var resp = Execute(0x55, cmd);
+        var resp = Execute(PfCmd.OpenStornoReceipt, cmd);
         var data = resp.Data.Split(',');
         return new ReceiptOpenResult(ParseInt(data, 0), ParseInt(data, 1));
     }
 
-    public override void CloseStornoReceipt() => Execute(0x56);
+    public override void CloseStornoReceipt() => Execute(PfCmd.CloseStornoReceipt);
 
     // ── Reports ───────────────────────────────────────────────────────────────
 
@@ -177,60 +177,60 @@ public class PfPrinter : SynergyPrinterBase
     {
         // Subcommand "0" on 0x45 is the Z report; "2" and "3" below select X and extended control
         // on the same command.
-        var resp = Execute(0x45, "0");
+        var resp = Execute(PfCmd.DailyFinancialReport, "0");
         var d    = resp.Data.Split(',');
         return new DailyReportResult(ParseInt(d, 0), ParseDec(d, 1), ParseDec(d, 2),
                                       ParseDec(d, 3), ParseDec(d, 4));
     }
 
-    public override void DailyXReport()              => Execute(0x45, "2");
-    public override void ExtendedControlReport()     => Execute(0x45, "3");
-    public override void PrintDiagnosticReport()     => Execute(0x47);
+    public override void DailyXReport()              => Execute(PfCmd.DailyFinancialReport, "2");
+    public override void ExtendedControlReport()     => Execute(PfCmd.DailyFinancialReport, "3");
+    public override void PrintDiagnosticReport()     => Execute(PfCmd.PrintDiagnostic);
 
     /// <summary>
     /// Dates are passed through as given; the caller must supply the printer's expected format.
     /// </summary>
     public override void TaxRatesPeriodReport(string startDate, string endDate) =>
-        Execute(0x32, startDate + "," + endDate);
+        Execute(PfCmd.TaxRateChanges, startDate + "," + endDate);
 
     public override void FmShortByDateReport(string startDate, string endDate) =>
-        Execute(0x4F, startDate + "," + endDate);
+        Execute(PfCmd.FmShortByDate, startDate + "," + endDate);
 
     public override void FmShortByNumberReport(int startNumber, int endNumber) =>
-        Execute(0x5F, $"{startNumber},{endNumber}");
+        Execute(PfCmd.FmShortByNumber, $"{startNumber},{endNumber}");
 
     public override void FmDetailedByDateReport(string startDate, string endDate) =>
-        Execute(0x5E, startDate + "," + endDate);
+        Execute(PfCmd.FmDetailedByDate, startDate + "," + endDate);
 
     public override void FmDetailedByNumberReport(int startNumber, int endNumber) =>
-        Execute(0x49, $"{startNumber},{endNumber}");
+        Execute(PfCmd.FmDetailedByNumber, $"{startNumber},{endNumber}");
 
     // ── Getters ───────────────────────────────────────────────────────────────
 
     public override DailySumsResult GetDailySums()
     {
-        var resp = Execute(0x43);
+        var resp = Execute(PfCmd.DailySums);
         var d    = resp.Data.Split(',');
         return new DailySumsResult(ParseDec(d, 0), ParseDec(d, 1), ParseInt(d, 2), ParseInt(d, 3));
     }
 
     public override TaxRatesResult GetTaxRates()
     {
-        var resp = Execute(0x61);
+        var resp = Execute(PfCmd.ReadTaxRates);
         var d    = resp.Data.Split(',');
         return new TaxRatesResult(ParseDec(d, 0), ParseDec(d, 1), ParseDec(d, 2), ParseDec(d, 3));
     }
 
     public override int GetLastDocumentNumber()
     {
-        var resp = Execute(0x71);
+        var resp = Execute(PfCmd.LastDocNumber);
         // Throws when the reply is empty or not an integer; there is no fallback here.
         return int.Parse(resp.Data.Trim(), Inv);
     }
 
     public override int GetFreeRecords()
     {
-        var resp = Execute(0x44);
+        var resp = Execute(PfCmd.FreeRecords);
         var data = resp.Data.Trim().Split(',');
         // Only the first comma field is used; the rest of the reply is ignored.
         return int.Parse(data[0], Inv);
@@ -239,7 +239,7 @@ public class PfPrinter : SynergyPrinterBase
     public override DiagnosticResult GetDiagnosticInfo()
     {
         // Same command and argument as the Ping wake-up probe, here with its reply read.
-        var resp = Execute(0x5A, "1");
+        var resp = Execute(PfCmd.DiagnosticInfo, "1");
         var d    = resp.Data.Split(',');
         // SafeIndex tolerates a reply with fewer than six fields.
         return new DiagnosticResult(SafeIndex(d, 0), SafeIndex(d, 1), SafeIndex(d, 2),
@@ -248,7 +248,7 @@ public class PfPrinter : SynergyPrinterBase
 
     public override PaymentBreakdownResult GetPaymentBreakdown()
     {
-        var resp = Execute(0x6E);
+        var resp = Execute(PfCmd.PaymentBreakdown);
         var d    = resp.Data.Split(',');
         return new PaymentBreakdownResult(ParseDec(d, 0), ParseDec(d, 1), ParseDec(d, 2),
                                            ParseDec(d, 3), ParseInt(d, 4), ParseInt(d, 5));
@@ -259,13 +259,13 @@ public class PfPrinter : SynergyPrinterBase
     public override void OpenCashDrawer(int pulseMs = 15)
     {
         // Pulse length is sent as invariant-culture digits, e.g. 15 becomes "15".
-        Execute(0x6A, pulseMs.ToString(Inv));
+        Execute(PfCmd.OpenCashDrawer, pulseMs.ToString(Inv));
     }
 
     public override CashInOutResult CashInOut(decimal amount)
     {
         var cmd  = FormatPrice(amount);
-        var resp = Execute(0x46, cmd);
+        var resp = Execute(PfCmd.CashInOut, cmd);
         var d    = resp.Data.Split(',');
         return new CashInOutResult(ParseInt(d, 0), ParseDec(d, 1), ParseDec(d, 2), ParseDec(d, 3));
     }
