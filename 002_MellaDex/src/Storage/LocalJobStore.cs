@@ -106,7 +106,8 @@ public class LocalJobStore : IDisposable
                 await using var dupCmd = conn.CreateCommand();
                 dupCmd.CommandText = "SELECT id FROM print_jobs WHERE idempotency_key = @key";
                 dupCmd.Parameters.AddWithValue("@key", message.IdempotencyKey);
-                var dup = await dupCmd.ExecuteScalarAsync();                if (dup != null)
+                var dup = await dupCmd.ExecuteScalarAsync();
+                if (dup != null)
                 {
                     _logger.LogDebug("Duplicate idempotency key {Key}, skipping", message.IdempotencyKey);
                     // -1 means "already queued"; real row ids start at 1. Callers must treat a
@@ -132,7 +133,7 @@ VALUES (@remoteId, @idemKey, @docType, @payload, 'pending', @now, @now)";
             idCmd.CommandText = "SELECT last_insert_rowid()";
             // last_insert_rowid() is per connection. It is correct here because the insert ran on
             // this same connection under the lock.
-            var result = await idCmd.ExecuteScalarAsync();            var newId = (long)result!;
+            var newId = (long)(await idCmd.ExecuteScalarAsync())!;
 
             await tx.CommitAsync();
 
@@ -581,7 +582,7 @@ WHERE synced_at IS NOT NULL
     {
         // A connection that is not open is disposed and replaced, so callers always get an open
         // one.
-        if (_conn is not { State: not (ConnectionState.Broken or ConnectionState.Closed) or ConnectionState.Open })
+        if (_conn is null or { State: ConnectionState.Broken or ConnectionState.Closed })
         {
             // Reopen if stale/broken/closed
             _conn?.Dispose();
