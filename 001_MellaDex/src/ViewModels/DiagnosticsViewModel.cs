@@ -272,8 +272,8 @@ public class DiagnosticsViewModel : ViewModelBase
             // Success of this call is the only evidence behind the two "[OK]" lines that follow. A
             // 401 or 403 is reported by the filters below.
             var config = await api.GetConfigAsync(CancellationToken.None);
-            lines.Add($"[OK] API reachable");
-            lines.Add($"[OK] Token valid");
+            lines.Add("[OK] API reachable");
+            lines.Add("[OK] Token valid");
             lines.Add($"[OK] Config version: {config.ConfigVersion}");
 
             if (_engine.Cable?.IsConnected == true)
@@ -290,18 +290,18 @@ public class DiagnosticsViewModel : ViewModelBase
                     using var testWs = new ClientWebSocket();
                     // Uses AgentConfig from the engine's services, not the values currently shown
                     // on the Configuration tab.
-                    var agenConfig = _engine.GetService<IOptions<AgentConfig>>()?.Value;
-                    if (agenConfig != null)
+                    var agentConfig = _engine.GetService<IOptions<AgentConfig>>()?.Value;
+                    if (agentConfig != null)
                     {
-                        var saasUrl = agenConfig.SaasUrl.TrimEnd('/');
+                        var saasUrl = agentConfig.SaasUrl.TrimEnd('/');
                         var sep = saasUrl.Contains('?') ? "&" : "?";
-                        var testUri = new Uri($"{saasUrl}{sep}token={Uri.EscapeDataString(agenConfig.Token)}");
+                        var testUri = new Uri($"{saasUrl}{sep}token={Uri.EscapeDataString(agentConfig.Token)}");
                         lines.Add($"    Connecting to {saasUrl}...");
 
                         // Match Origin header to SaaS URL — Rails CSRF validation requires it
                         try
                         {
-                            var uri = new Uri(agenConfig.SaasUrl);
+                            var uri = new Uri(agentConfig.SaasUrl);
                             // wss:// → https:// (Rails expects HTTP origin format from CSRF protection)
                             var originScheme = uri.Scheme == "wss" ? "https" : "http";
                             var origin = $"{originScheme}://{uri.Host}";

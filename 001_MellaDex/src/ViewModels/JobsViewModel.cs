@@ -127,24 +127,20 @@ public class JobsViewModel : ViewModelBase
             var jobs = await store.GetAllJobsAsync(filter, search);
             var stats = await store.GetJobStatsAsync();
 
-            // Capture locals for the delegate
-            var jobsSnapshot = jobs;
-            var statsSnapshot = stats;
-
             // The store calls may resume off the UI thread, and the bound collection must be
             // changed on the dispatcher thread. When there is no current Application, the update
             // is skipped.
             System.Windows.Application.Current?.Dispatcher.Invoke(() =>
             {
                 Jobs.Clear();
-                foreach (var job in jobsSnapshot)
+                foreach (var job in jobs)
                     Jobs.Add(new JobRowViewModel(job));
 
                 // "in queue" is pending plus printing. For example, 3 pending and 1 printing shows
                 // "4 in queue".
-                StatsText = $"{statsSnapshot.Total} total  ·  {statsSnapshot.Completed} completed  ·  " +
-                            $"{statsSnapshot.Failed} failed  ·  {statsSnapshot.Pending + statsSnapshot.Printing} in queue  ·  " +
-                            $"{statsSnapshot.PendingSync} pending sync";
+                StatsText = $"{stats.Total} total  ·  {stats.Completed} completed  ·  " +
+                            $"{stats.Failed} failed  ·  {stats.Pending + stats.Printing} in queue  ·  " +
+                            $"{stats.PendingSync} pending sync";
             });
         }
         catch (Exception ex)
@@ -277,9 +273,9 @@ public class JobsViewModel : ViewModelBase
             // Yes is the default button, so pressing Enter takes the backup-first path.
             var answer = MessageBox.Show(
                 $"This permanently deletes {jobs.Count} {scope.Label.ToLowerInvariant()} " +
-                $"job(s) from this computer's local history.\n\n" +
-                $"This cannot be undone.\n\n" +
-                $"Save a backup file first?",
+                "job(s) from this computer's local history.\n\n" +
+                "This cannot be undone.\n\n" +
+                "Save a backup file first?",
                 "Clear job history",
                 MessageBoxButton.YesNoCancel,
                 MessageBoxImage.Warning,
