@@ -375,7 +375,6 @@ public class RecoveryService
             errorMessage: $"Crash recovery: {errorCode}");
         await _checkpointStore.ClearAsync(job.Id);
 
-
         // The void closes the receipt by paying it, which fiscalizes any sale on it, so only a
         // receipt that held no sale is printed again. Otherwise, or with no message, RequeuedJobId
         // keeps its default while the job stays failed.
