@@ -36,6 +36,20 @@ public class ApiClient
     }
 
     /// <summary>
+    /// Puts a new identity into the shared AgentConfig and into the default headers, so the running
+    /// agent's API calls and cable use it without a restart.
+    /// </summary>
+    internal void UseIdentity(string machineId, string token)
+    {
+        _agentConfig.MachineId = machineId;
+        _agentConfig.Token = token;
+        _http.DefaultRequestHeaders.Remove("Authorization");
+        _http.DefaultRequestHeaders.Remove("X-Machine-Id");
+        _http.DefaultRequestHeaders.Add("Authorization", $"Bearer {token}");
+        _http.DefaultRequestHeaders.Add("X-Machine-Id", machineId);
+    }
+
+    /// <summary>
     /// Register the agent with the server by its machine id.
     /// </summary>
     public async Task<RegisterResponse> RegisterAsync(CancellationToken ct)

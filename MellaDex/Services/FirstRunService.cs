@@ -17,15 +17,12 @@ public class FirstRunService
     private readonly ILogger<FirstRunService> _logger;
     private readonly AgentConfig _config;
     private readonly ApiClient _api;
-    private readonly HttpClient _http;
 
-    public FirstRunService(ILogger<FirstRunService> logger, IOptions<AgentConfig> config,
-        ApiClient api, HttpClient http)
+    public FirstRunService(ILogger<FirstRunService> logger, IOptions<AgentConfig> config, ApiClient api)
     {
         _logger = logger;
         _config = config.Value;
         _api = api;
-        _http = http;
     }
 
     /// <summary>Wait between two registration polls.</summary>
@@ -42,11 +39,11 @@ public class FirstRunService
                 var response = await _api.RegisterAsync(ct);
                 // The server assigns a machine id on the first call; later polls send it back.
                 if (!string.IsNullOrEmpty(response.MachineId))
-                    UseIdentity(response.MachineId, _config.Token);
+                    _api.UseIdentity(response.MachineId, _config.Token);
 
                 if (!string.IsNullOrEmpty(response.Token))
                 {
-                    UseIdentity(_config.MachineId, response.Token);
+                    _api.UseIdentity(_config.MachineId, response.Token);
                     SaveToSettingsFile();
                     _logger.LogInformation("Agent {AgentId} approved; token saved", response.AgentId);
                     return;
@@ -60,20 +57,6 @@ public class FirstRunService
             }
             await Task.Delay(PollInterval, ct);
         }
-    }
-
-    /// <summary>
-    /// Puts the identity into the shared AgentConfig and into the default headers of the shared
-    /// HttpClient, so the running agent's API calls and cable use it without a restart.
-    /// </summary>
-    private void UseIdentity(string machineId, string token)
-    {
-        _config.MachineId = machineId;
-        _config.Token = token;
-        _http.DefaultRequestHeaders.Remove("Authorization");
-        _http.DefaultRequestHeaders.Remove("X-Machine-Id");
-        _http.DefaultRequestHeaders.Add("Authorization", $"Bearer {token}");
-        _http.DefaultRequestHeaders.Add("X-Machine-Id", machineId);
     }
 
     /// <summary>Writes MachineId and Token into the Agent section, keeping everything else.</summary>

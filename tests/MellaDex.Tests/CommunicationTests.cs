@@ -53,7 +53,7 @@ public class CommunicationTests
                 ? """{"agent_id":7,"machine_id":"srv-1","status":"pending"}"""
                 : """{"agent_id":7,"machine_id":"srv-1","status":"approved","token":"new-token"}""")
             : StubHttp.Json("[]");
-        var firstRun = new FirstRunService(NullLogger<FirstRunService>.Instance, Options.Create(rig.Config), rig.Api, rig.HttpClient)
+        var firstRun = new FirstRunService(NullLogger<FirstRunService>.Instance, Options.Create(rig.Config), rig.Api)
             { PollInterval = TimeSpan.FromMilliseconds(10) };
 
         Assert.True(firstRun.NeedsRegistration);

@@ -213,7 +213,6 @@ internal class Rig : IDisposable
     public AgentConfig Config { get; } = new() { Token = "tok", MachineId = "m-1", ApiUrl = "http://127.0.0.1:9/api/v1" };
     public ScriptedPort Port { get; } = new();
     public StubHttp Http { get; } = new();
-    public HttpClient HttpClient { get; }
     public PfPrinter Printer { get; }
     public LocalJobStore Store { get; }
     public CheckpointStore Checkpoints { get; }
@@ -231,8 +230,7 @@ internal class Rig : IDisposable
             Options.Create(new StorageConfig { DatabasePath = TestEnv.TempDb() }));
         Store.InitializeAsync().GetAwaiter().GetResult();
         Checkpoints = new CheckpointStore(NullLogger<CheckpointStore>.Instance, Store);
-        HttpClient = new HttpClient(Http);
-        Api = new ApiClient(NullLogger<ApiClient>.Instance, opts, HttpClient);
+        Api = new ApiClient(NullLogger<ApiClient>.Instance, opts, new HttpClient(Http));
         Executor = new PrintJobExecutor(NullLogger<PrintJobExecutor>.Instance,
             new ReceiptExecutor(NullLogger<ReceiptExecutor>.Instance, Printer, Checkpoints),
             new StornoExecutor(NullLogger<StornoExecutor>.Instance, Printer, Checkpoints),
