@@ -294,19 +294,11 @@ public class DiagnosticsViewModel : ViewModelBase
                     if (agentConfig != null)
                     {
                         var saasUrl = agentConfig.SaasUrl.TrimEnd('/');
-                        var sep = saasUrl.Contains('?') ? "&" : "?";
-                        var testUri = new Uri($"{saasUrl}{sep}token={Uri.EscapeDataString(agentConfig.Token)}");
+                        var testUri = ActionCableClient.TokenUri(agentConfig);
                         lines.Add($"    Connecting to {saasUrl}...");
 
                         // Match Origin header to SaaS URL — Rails CSRF validation requires it
-                        try
-                        {
-                            var uri = new Uri(agentConfig.SaasUrl);
-                            // wss:// → https:// (Rails expects HTTP origin format from CSRF protection)
-                            var originScheme = uri.Scheme == "wss" ? "https" : "http";
-                            var origin = $"{originScheme}://{uri.Host}";
-                            testWs.Options.SetRequestHeader("Origin", origin);
-                        }
+                        try { testWs.Options.SetRequestHeader("Origin", ActionCableClient.OriginOf(agentConfig.SaasUrl)); }
                         catch { /* ignore malformed URI */ }
 
                         // One ten-second budget covers both the handshake and the first received

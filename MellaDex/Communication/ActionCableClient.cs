@@ -120,15 +120,10 @@ public class ActionCableClient
 
         var ws = new ClientWebSocket();
         _ws = ws;
-        var saasUrl = _config.SaasUrl.TrimEnd('/');
-        var sep = saasUrl.Contains('?') ? "&" : "?";
-        var uri = new Uri($"{saasUrl}{sep}token={Uri.EscapeDataString(_config.Token)}");
-        // Rails' request-forgery check wants the HTTP form of the cable's origin.
-        var cableUri = new Uri(_config.SaasUrl);
-        ws.Options.SetRequestHeader("Origin", $"{(cableUri.Scheme == "wss" ? "https" : "http")}://{cableUri.Host}");
+        ws.Options.SetRequestHeader("Origin", OriginOf(_config.SaasUrl));
 
-        _logger.LogInformation("ActionCable connecting to {Url}", saasUrl);
-        await ws.ConnectAsync(uri, ct);
+        _logger.LogInformation("ActionCable connecting to {Url}", _config.SaasUrl.TrimEnd('/'));
+        await ws.ConnectAsync(TokenUri(_config), ct);
 
         await WaitForTypeAsync(ws, "welcome", ct);
         await SendAsync(new { command = "subscribe", identifier = Identifier }, ct);
@@ -138,6 +133,21 @@ public class ActionCableClient
         IsConnected = true;
         _logger.LogInformation("ActionCable subscribed to AgentChannel");
         OnConnected?.Invoke();
+    }
+
+    /// <summary>The cable URL with the agent's token in its query string.</summary>
+    public static Uri TokenUri(AgentConfig config)
+    {
+        var saasUrl = config.SaasUrl.TrimEnd('/');
+        var sep = saasUrl.Contains('?') ? "&" : "?";
+        return new Uri($"{saasUrl}{sep}token={Uri.EscapeDataString(config.Token)}");
+    }
+
+    /// <summary>Rails' request-forgery check wants the HTTP form of the cable's origin: wss:// → https://.</summary>
+    public static string OriginOf(string saasUrl)
+    {
+        var uri = new Uri(saasUrl);
+        return $"{(uri.Scheme == "wss" ? "https" : "http")}://{uri.Host}";
     }
 
     /// <summary>Reads until a message of the wanted type (or a rejection) and returns its type.</summary>
